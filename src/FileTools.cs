@@ -117,7 +117,7 @@ namespace Updater {
             if (n.StartsWith("\\\\"))
             {
             }
-            else if (n.IndexOf(":") == -1)
+            else if (n.IndexOf(":") == -1 && !n.StartsWith("/"))
             {
                 n = AppState.SysPath + n;
             }

@@ -204,7 +204,7 @@ namespace Updater
             AppState.progress1 = 900;
             //保存文件，zip文件
             FileInfo fb = new FileInfo(AppState.SysPath + "5b\\" + AppState.faid + ".zip");
-            if (fb.Exists) fb.Delete();
+            if (fb.Exists) fb.Delete(); else if (!fb.Directory.Exists) fb.Directory.Create();
             FileStream fs1 = new FileStream(fb.FullName, FileMode.CreateNew);
             fs1.Write(p, 0, p.Length);
             fs1.Close();
