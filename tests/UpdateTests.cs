@@ -13,9 +13,11 @@ namespace Updater.Tests {
     /// </summary>
     public class UpdateTests : IDisposable {
         string app = ToolTests.App(), pub = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + "/", url;
+        int port = freePort();
         Server server;
 
         public UpdateTests() {
+            url = "http://127.0.0.1:" + port + "/";
             Directory.CreateDirectory(pub + "5sys");
             File.WriteAllText(pub + "readme.txt", "new");
             File.WriteAllText(pub + "5sys/x.txt", "same");
@@ -33,13 +35,14 @@ namespace Updater.Tests {
             return port;
         }
 
+        void serve(string mode) {
+            server = Server.Start(port, pub, "2", mode);
+        }
+
         /// <summary>
-        /// 启动替身（mode为null时不启动），本地版本vr，运行SelfUpdater.Run，等到until成立或超时
+        /// 本地版本vr，运行SelfUpdater.Run，等到until成立或超时
         /// </summary>
-        void run(string mode, string vr, Func<bool> until) {
-            int port = freePort();
-            url = "http://127.0.0.1:" + port + "/";
-            if (mode != null) server = Server.Start(port, pub, "2", mode);
+        void run(string vr, Func<bool> until) {
             AppState.UserOptions = "`fat`nt" + url + "`vr" + vr;
             SelfUpdater.Run();
             for (int i = 0; i < 200 && !until(); i++) Thread.Sleep(50);
@@ -52,7 +55,8 @@ namespace Updater.Tests {
 
         [Fact]
         public void ZipPackageIsDownloadedAndUnpacked() {
-            run("zip", "1", () => AppState.State == 3);
+            serve("zip");
+            run("1", () => AppState.State == 3);
             Assert.Equal("new", File.ReadAllText(app + "readme.txt"));
             Assert.Equal("same", File.ReadAllText(app + "5sys/x.txt"));
             Assert.Equal("2", version());
@@ -71,7 +75,8 @@ namespace Updater.Tests {
         public void ListFetchesOnlyChangedFiles() {
             File.WriteAllText(app + "readme.txt", "old");
             File.WriteAllText(app + "5sys/x.txt", "same");
-            run("list", "1", () => AppState.State == 3);
+            serve("list");
+            run("1", () => AppState.State == 3);
             Assert.Equal("new", File.ReadAllText(app + "readme.txt"));
             //只请求了readme.txt（替身中的id为1）
             string g1 = (string)typeof(SelfUpdater).GetField("g1", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -89,28 +94,53 @@ namespace Updater.Tests {
         [Fact]
         public void NewUpdaterIsDownloadedAndRestarted() {
             File.WriteAllText(pub + "5sys/new3.exe", "new updater");
-            run("zip", "1", () => AppState.text == "`tyrestart");
+            serve("zip");
+            run("1", () => AppState.text == "`tyrestart");
             Assert.Equal("new updater", File.ReadAllText(app + "5sys/new2.exe"));
         }
 
         [Fact]
         public void CurrentVersionIsNotUpdated() {
-            run("zip", "2", () => AppState.progress1 == 999);
+            serve("zip");
+            run("2", () => AppState.progress1 == 999);
             Assert.Equal(1, AppState.State);
             Assert.False(File.Exists(app + "readme.txt"));
         }
 
         [Fact]
         public void NoServerFails() {
-            run(null, "1", () => AppState.State == 2);
+            run("1", () => AppState.State == 2);
             Assert.Contains("更新失败，未读取到服务器返回的信息", AppState.alertstr);
+        }
+
+        [Theory]
+        [InlineData("`ok1`tyxx", "`ok1`tyxx")]
+        [InlineData("`ok1`tyzip`zi1`hsbad", "下载的文件检验错误，需重新下载！")]
+        [InlineData("`ok1`tynew`hsbad", "下载升级程序出错")]
+        [InlineData("`ok1`tylist^`@i1`01a.txt`dr@`hsbad", "更新失败！")]
+        public void WrongAnswersFail(string answer, string message) {
+            //对每个请求都回答answer的服务器
+            HttpListener l = new HttpListener();
+            l.Prefixes.Add(url);
+            l.Start();
+            new Thread(() => {
+                byte[] b = System.Text.Encoding.UTF8.GetBytes(answer);
+                try {
+                    while (true) {
+                        HttpListenerContext c = l.GetContext();
+                        c.Response.OutputStream.Write(b, 0, b.Length);
+                        c.Response.Close();
+                    }
+                } catch { }
+            }) { IsBackground = true }.Start();
+            run("1", () => AppState.State == 2);
+            l.Close();
+            Assert.Contains(message, AppState.alertstr);
         }
 
         [Fact]
         public void UnpackLeavesIdenticalFilesAndNeverWritesOutside() {
-            int port = freePort();
-            url = "http://127.0.0.1:" + port + "/";
-            server = Server.Start(port, pub, "2", "list");
+            serve("list");
             string g = new WebClient().DownloadString(url + "b.aspx?g=`11plus`22updatelist`fat^`010.fn`fn@..\\x^`011.fn`fn@same.txt");
             string zip = app + "t.zip", to = app + "to/";
             new WebClient().DownloadFile(url + "5file/update/tzip/" + data.Gt3(g, "zi") + ".zip", zip);
