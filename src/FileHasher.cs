@@ -25,7 +25,7 @@ namespace Updater
 
             FileInfo f = new FileInfo(filename);
             if (!f.Exists) return "";
-            int[] b = { 4, 3, 2, 1, 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 8, 7, 6, 5, 4, 3, };
+            long[] b = { 4, 3, 2, 1, 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 8, 7, 6, 5, 4, 3, };
 
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             int c = fs.ReadByte();
@@ -41,7 +41,7 @@ namespace Updater
             fs.Dispose();
             char[] zifuzu2 = new char[20];
             string zm = "abcdefghijklmnopqrstuvwxyz0123456789";
-            for (int a1 = 0; a1 < 20; a1++) zifuzu2[a1] = zm[b[a1] % 36];
+            for (int a1 = 0; a1 < 20; a1++) zifuzu2[a1] = zm[(int)(b[a1] % 36)];
             //  最后整理返回的数据
             return new string(zifuzu2) + intto36(f.Length, null);
         }

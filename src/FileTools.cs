@@ -63,16 +63,14 @@ namespace Updater {
                     if (f.Length != j) f.Delete();//与程序包中的大小不一样，删除
                     else {//如果相同，就得进一步判断
                         b2 = new byte[j];
-                        a = f.OpenRead();
-                        a.Read(b2, 0, j);
+                        using (a = f.OpenRead()) a.Read(b2, 0, j);
                         a.Close();
                         if (byteEquals(b2, by)) nw = false;
                     }
                 }
                 if (nw) {//文件写入
                     if (!f.Directory.Exists) f.Directory.Create();
-                    a = f.OpenWrite();
-                    a.Write(by, 0, j);
+                    using (a = f.OpenWrite()) a.Write(by, 0, j);
                 }
                 a.Close();
             }
@@ -139,9 +137,11 @@ namespace Updater {
             if (!f.Directory.Exists) f.Directory.Create();
             try
             {
-                StreamWriter streamWriter = new StreamWriter(filename3, false);
-                streamWriter.Write(text3);
-                streamWriter.Close();
+                using (StreamWriter streamWriter = new StreamWriter(filename3, false))
+                {
+                    streamWriter.Write(text3);
+                    streamWriter.Close();
+                }
             }
             catch
             {
@@ -226,8 +226,17 @@ namespace Updater {
             FileInfo fi2 = new FileInfo(fn2);
             if (!fi1.Exists || !fi2.Exists) return false;
             if (fi1.Length != fi2.Length) return false;
-            FileStream fs1 = new FileStream(fn1, FileMode.Open);
-            FileStream fs2 = new FileStream(fn2, FileMode.Open);
+            FileStream fs1 = new FileStream(fn1, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            FileStream fs2;
+            try
+            {
+                fs2 = new FileStream(fn2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            }
+            catch
+            {
+                fs1.Close();
+                throw;
+            }
             bool pp = true;
             byte[] by1 = new byte[4024];
             byte[] by2 = new byte[4024];

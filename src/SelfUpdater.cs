@@ -146,7 +146,7 @@ namespace Updater
                     if (fn.IndexOf(".") == -1)
                     {
                         i3 = xx.LastIndexOf(".");
-                        fn += xx.Substring(i3);
+                        if (i3 != -1) fn += xx.Substring(i3);
                     }
                 }
                 //生成数据文件的路径名

@@ -50,6 +50,7 @@ namespace Updater {
             try {
                 wc.DownloadFile(url, f.FullName);
             } catch (Exception e) {
+                wc.Dispose();
                 return "`--er`08下载失败：" + e.Message;
             }
             wc.Dispose();

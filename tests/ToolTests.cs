@@ -74,6 +74,7 @@ namespace Updater.Tests {
             Assert.True(FileTools.fileSame(app + "1", app + "2"));
             Assert.False(FileTools.fileSame(app + "1", app + "3"));
             Assert.False(FileTools.fileSame(app + "1", app + "none"));
+            Assert.True(FileTools.fileSame(app + "1", app + "1"));
             Assert.Equal("5sys\\j.jd", FileTools.jdpath("5sys\\j.jd"));
             Assert.Equal("5sys\\a.jd", FileTools.jdpath("5sys/a\\j.jd"));
             Assert.Equal("x\\5\\j.jd", FileTools.jdpath("x\\5\\j.jd"));
