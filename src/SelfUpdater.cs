@@ -13,7 +13,7 @@ namespace Updater
     public class SelfUpdater
     {
         static WebClient netd;
-        static string g1 = null;
+        static string answer = null;
         /// <summary>
         /// 文件更新模式，第二种更新方式，先验证文件格式
         /// </summary>
@@ -25,27 +25,27 @@ namespace Updater
             string s = data.w("`22tr`dbupdatec`tbver`ss@i=" + AppState.faid);
             //服务器不带文件名升级，`11plus`22update1
             AppState.webaddress = data.Gt3(AppState.UserOptions, "nt");
-            string g2 = AppState.webaddress + "b.aspx?g=`11plus`22update1`vr" + data.Gt3(AppState.UserOptions, "vr") + "`fa" + AppState.faid + "`hs" + FileHasher.filehash(AppState.path3 + "5sys\\new3.exe");
-            g1 = WebHelper.httpget(g2, null);
-            AppState.text = "`tytitle`01更新程序 本地版本：" + data.Gt3(AppState.UserOptions, "vr") + " 服务器上版本：" + data.Gt3(g1, "vr");
+            string url = AppState.webaddress + "b.aspx?g=`11plus`22update1`vr" + data.Gt3(AppState.UserOptions, "vr") + "`fa" + AppState.faid + "`hs" + FileHasher.filehash(AppState.path3 + "5sys\\new3.exe");
+            answer = WebHelper.httpget(url, null);
+            AppState.text = "`tytitle`01更新程序 本地版本：" + data.Gt3(AppState.UserOptions, "vr") + " 服务器上版本：" + data.Gt3(answer, "vr");
 
             //头部信息处理
-            string g3 = "";
-            int l1 = g1.IndexOf("^");
-            if (l1 == -1) g3 = g1; else g3 = g1.Substring(0, l1);
-            if (data.Gt3(g3, "ok") != "1")
+            string head = "";
+            int l1 = answer.IndexOf("^");
+            if (l1 == -1) head = answer; else head = answer.Substring(0, l1);
+            if (data.Gt3(head, "ok") != "1")
             {
-                er(g2 + "\r\n更新失败，未读取到服务器返回的信息，可能是网络原因，或是服务器故障！");
+                er(url + "\r\n更新失败，未读取到服务器返回的信息，可能是网络原因，或是服务器故障！");
                 return;
             }
-            string ty = data.Gt3(g3, "ty");
+            string ty = data.Gt3(head, "ty");
             switch (ty)
             {
                 case "zip":
                     AppState.LogMessage("开始下载更新文件。");
-                    AppState.text = "`tyinfo`08" + data.Gt3(g1, "08");
+                    AppState.text = "`tyinfo`08" + data.Gt3(answer, "08");
                     FileInfo fz = new FileInfo(AppState.SysPath + "5b\\" + AppState.faid + ".zip");
-                    if (FileHasher.filehash(fz.FullName) == data.Gt3(g1, "hs")) {//如果本地已存在，则不下载。
+                    if (FileHasher.filehash(fz.FullName) == data.Gt3(answer, "hs")) {//如果本地已存在，则不下载。
                         dfile();
                     } else downzip();
                     break;
@@ -62,7 +62,7 @@ namespace Updater
                     AppState.progress1 = 999;//数字做纪念
                     break;
                 default:
-                    er(g2 + "\r\n" + g1);
+                    er(url + "\r\n" + answer);
                     break;
             }
 
@@ -80,9 +80,9 @@ namespace Updater
                 er(data.Gt3(a, "08"));
                 return;
             }
-            if (FileHasher.filehash(fi.FullName) != data.Gt3(g1, "hs"))
+            if (FileHasher.filehash(fi.FullName) != data.Gt3(answer, "hs"))
             {
-                er("下载升级程序出错，下载后的大小与验证的大小不一致，请重试或检查网络情况！\r\n" + FileHasher.filehash(fi.FullName) + "\r\n" + data.Gt3(g1, "hs") + "\r\n" + g1);
+                er("下载升级程序出错，下载后的大小与验证的大小不一致，请重试或检查网络情况！\r\n" + FileHasher.filehash(fi.FullName) + "\r\n" + data.Gt3(answer, "hs") + "\r\n" + answer);
                 return;
             }
             AppState.text = "`tyrestart";
@@ -93,8 +93,8 @@ namespace Updater
         public static void downzip() {
             netd = new WebClient();
             netd.DownloadDataCompleted += new DownloadDataCompletedEventHandler(downend);
-            netd.DownloadProgressChanged += new DownloadProgressChangedEventHandler(downybyb);
-            netd.DownloadDataAsync(new Uri(AppState.webaddress + "5file/update/" + AppState.faid + "zip/" + data.Gt3(g1, "zi") + ".zip"));
+            netd.DownloadProgressChanged += new DownloadProgressChangedEventHandler(downprogress);
+            netd.DownloadDataAsync(new Uri(AppState.webaddress + "5file/update/" + AppState.faid + "zip/" + data.Gt3(answer, "zi") + ".zip"));
             //取100,150作为下载包的范围
             AppState.progress1 = 150;
             return;
@@ -117,7 +117,7 @@ namespace Updater
         public static void listrun()
         {
             //计算条时用的；
-            string[] mu = g1.Split('^');
+            string[] mu = answer.Split('^');
             string mus1 = "";
             string mus2 = "";
             int c1;
@@ -175,7 +175,7 @@ namespace Updater
             if (mus2 == "")
             {
                 //格式化数据结束，若有版本号，就更新升级程序中的版本号
-                xx = data.Gt3(g1, "vr");
+                xx = data.Gt3(answer, "vr");
                 if (xx != "" && xx != "0")
                     data.w("`22trmake`dbupdatec`tbver^`ss@i=" + AppState.faid + "`@i" + AppState.faid + "`nw2`vr" + xx);
                 er("所有文件都是最新的，不需要升级！");
@@ -183,10 +183,10 @@ namespace Updater
                 return;
             }
             //计算服务器端提交过来的条码，用hash值作校验
-            string qq = FileHasher.strhash(mus1);
-            string g2 = AppState.webaddress + "b.aspx?g=`11plus`22updatelist`vr" + data.Gt3(AppState.UserOptions, "vr") + "`fa" + AppState.faid + "`hs" + qq + mus2;
-            g1 = WebHelper.httpget(g2, null);
-            if (data.Gt3(g1, "zi") == qq)
+            string idhash = FileHasher.strhash(mus1);
+            string url = AppState.webaddress + "b.aspx?g=`11plus`22updatelist`vr" + data.Gt3(AppState.UserOptions, "vr") + "`fa" + AppState.faid + "`hs" + idhash + mus2;
+            answer = WebHelper.httpget(url, null);
+            if (data.Gt3(answer, "zi") == idhash)
             {//需要更新的条码验证成功了才开始下载
                 downzip();
             }
@@ -214,7 +214,7 @@ namespace Updater
             {
                 er("写入文件失败！");
             }
-            else if (FileHasher.filehash(fb.FullName) != data.Gt3(g1, "hs"))
+            else if (FileHasher.filehash(fb.FullName) != data.Gt3(answer, "hs"))
             {
                 er("下载的文件检验错误，需重新下载！");
             }
@@ -235,7 +235,7 @@ namespace Updater
                 er(e.Message);
                 return;
             }
-            string ss1 = "`22trmake`dbupdatec`tbver^`ss@i=" + AppState.faid + "`@i" + AppState.faid + "`nw2`vr" + data.Gt3(g1, "vr");
+            string ss1 = "`22trmake`dbupdatec`tbver^`ss@i=" + AppState.faid + "`@i" + AppState.faid + "`nw2`vr" + data.Gt3(answer, "vr");
             data.w(ss1);
             AppState.LogMessage("更新完成。");
             AppState.State = 3;
@@ -255,7 +255,7 @@ namespace Updater
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        static void downybyb(object sender, DownloadProgressChangedEventArgs e)
+        static void downprogress(object sender, DownloadProgressChangedEventArgs e)
         {
             long a;
             if (e.TotalBytesToReceive > 3333)

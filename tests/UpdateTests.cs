@@ -79,8 +79,8 @@ namespace Updater.Tests {
             run("1", () => AppState.State == 3);
             Assert.Equal("new", File.ReadAllText(app + "readme.txt"));
             //只请求了readme.txt（替身中的id为1）
-            string g1 = (string)typeof(SelfUpdater).GetField("g1", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            Assert.Equal(FileHasher.strhash("|1"), data.Gt3(g1, "zi"));
+            string answer = (string)typeof(SelfUpdater).GetField("answer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(FileHasher.strhash("|1"), data.Gt3(answer, "zi"));
             Assert.Equal("2", version());
             //所有文件都是最新的
             File.Delete(app + "5sys/updatec/ver.jd");
