@@ -22,7 +22,7 @@ namespace Updater
             AppState.faid = data.Gt3(AppState.UserOptions, "fa");
             AppState.webaddress = data.Gt3(AppState.UserOptions, "nt");
             //   先尝试本地更新用的数据文件
-            string s = data.w("`22tr`dbupdatec`tbver`ss@i=" + AppState.faid);
+            data.w("`22tr`dbupdatec`tbver`ss@i=" + AppState.faid);
             //服务器不带文件名升级，`11plus`22update1
             AppState.webaddress = data.Gt3(AppState.UserOptions, "nt");
             string url = AppState.webaddress + "b.aspx?g=`11plus`22update1`vr" + data.Gt3(AppState.UserOptions, "vr") + "`fa" + AppState.faid + "`hs" + FileHasher.filehash(AppState.path3 + "5sys\\new3.exe");
@@ -235,8 +235,7 @@ namespace Updater
                 er(e.Message);
                 return;
             }
-            string ss1 = "`22trmake`dbupdatec`tbver^`ss@i=" + AppState.faid + "`@i" + AppState.faid + "`nw2`vr" + data.Gt3(answer, "vr");
-            data.w(ss1);
+            data.w("`22trmake`dbupdatec`tbver^`ss@i=" + AppState.faid + "`@i" + AppState.faid + "`nw2`vr" + data.Gt3(answer, "vr"));
             AppState.LogMessage("更新完成。");
             AppState.State = 3;
 
