@@ -111,11 +111,3 @@ namespace Updater
 
     }
 }
-internal class Lookups
-{
-
-
-
-    internal static System.Collections.Generic.Dictionary<string, int> ItemIndex;
-    internal static System.Collections.Generic.Dictionary<string, int> ItemCounts;
-}
