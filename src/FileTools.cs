@@ -242,7 +242,7 @@ namespace Updater {
             byte[] by2 = new byte[4024];
             while (pp)
             {
-                int l1 = fs1.Read(by1, 0, 4024);
+                int l1 = fs1.Read(by1, 0, by1.Length);
                 if (l1 == 0)
                 {
                     break;
